@@ -8,15 +8,4 @@ namespace Ixtelin.Storage
 		PreferServer,
 		PreferLocal,
 	}
-
-	public enum DataSyncItemStatus
-	{
-		Empty,
-		SameTime,
-		LocalIsNewer,
-		ServerIsNewer,
-		LocalOnly,
-		ServerOnly,
-		ServerDelete,
-	}
 }

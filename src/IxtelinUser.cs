@@ -79,7 +79,7 @@ namespace Ixtelin.Storage
             ChangePasswordResponse response = Singleton<MainStorage>.Instance.ChangePassword(request);
             // The local login store is updated only on Success. It receives newPassword1;
             // newPassword2 goes only to the service.
-            if (response.Status == PelbeVia.Success)
+            if (response.Status == ChangePasswordStatus.Success)
             {
                 // update our login store with the new password
                 IxtelinLogins.ChangePassword(Singleton<MainStorage>.Instance.CurrentUser.UserAccount.UserName, newPassword1);

@@ -538,7 +538,7 @@ namespace Ixtelin.Storage
 
         public void NotifyStatusUpDown(bool networkIsUp)
         {
-            NotifyNetworkStatus((networkIsUp) ? NetworkStatus.NetworkUp : NetworkStatus.NetworkDown);
+            NotifyNetworkStatus((networkIsUp) ? NetworkStatus.NETWORK_ISUP : NetworkStatus.NETWORK_ISDOWN);
         }
 
         internal void NotifyNetworkStatus(NetworkStatus status)
@@ -2206,7 +2206,7 @@ namespace Ixtelin.Storage
                 string root = _projectRoot;
 
                 // add user account folder, if available
-                if (spec.UserPreference == Storage_UserPreference.User
+                if (spec.UserPreference == Storage_UserPreference.PerUser
                     && CurrentUser != null)
                 {
                     root = CurrentUser.UserAccount.HomeFolder;

@@ -8,7 +8,6 @@ using System.Text;
 using System.Xml.Linq;
 
 using Ixtelin.Emily.Common;
-using Ixtelin.Emily.Common.COPProtocol;
 
 
 namespace Ixtelin.Storage.COPProtocol
@@ -61,7 +60,7 @@ namespace Ixtelin.Storage.COPProtocol
         {
             // Every request in this class uses POST. The operation is named by the mapped address
             // path, such as setting/get, not by the HTTP verb.
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.SettingGet, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.SettingGet, COPAction.POST);
 
             string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
             string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
@@ -79,7 +78,7 @@ namespace Ixtelin.Storage.COPProtocol
 
         public COPRequest GetPutSettingRequest(IxtelinUser user, PutSettingRequest request)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.SettingPut, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.SettingPut, COPAction.POST);
 
             string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
             string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
@@ -97,7 +96,7 @@ namespace Ixtelin.Storage.COPProtocol
 
         public COPRequest GetDeleteSettingRequest(IxtelinUser user, string path, string name)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.SettingDelete, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.SettingDelete, COPAction.POST);
 
             string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
             string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
@@ -113,7 +112,7 @@ namespace Ixtelin.Storage.COPProtocol
 
         public COPRequest GetGetSettingListRequest(IxtelinUser user, string PathExpression, string NameExpression)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.SettingList, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.SettingList, COPAction.POST);
 
             string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
             string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
@@ -338,7 +337,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetLogoutRequest(IxtelinUser user)
         {
             COPRequest copRequest = new COPRequest(
-                Emily.Common.COPProtocol.COPEndPoint.Logout,
+                COPEndPoint.Logout,
                 COPAction.POST);
 
             // A null ServerID or ServerToken produces an empty element rather than an exception,
@@ -357,7 +356,7 @@ namespace Ixtelin.Storage.COPProtocol
         /// <returns></returns>
         public COPRequest GetSyncRequest(IxtelinPlatform platform, IxtelinDevice device)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.SyncGet, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.SyncGet, COPAction.POST);
 
             // ModuleList is always sent empty, and no User element is included, so this request
             // carries no ID or Token.
@@ -375,7 +374,7 @@ namespace Ixtelin.Storage.COPProtocol
         /// <returns></returns>
         public COPRequest GetLoginRequest(LoginRequest request)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.Login, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.Login, COPAction.POST);
 
             // Login sends no Token, only the username as ID together with the password.
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
@@ -391,7 +390,7 @@ namespace Ixtelin.Storage.COPProtocol
         /// <returns></returns>
         public COPRequest GetChangePasswordRequest(ChangePasswordRequest request)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.ChangePassword, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.ChangePassword, COPAction.POST);
 
             // OldPassword goes into Password, while NewPassword1 and NewPassword2 go into
             // Password1 and Password2. ID and Token come from the request, not from an IxtelinUser.
@@ -473,7 +472,7 @@ namespace Ixtelin.Storage.COPProtocol
         /// <returns></returns>
         public COPRequest GetUserInfoRequest(IxtelinUser currentUser)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.UserInfoGet, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.UserInfoGet, COPAction.POST);
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                 new XElement("COP", new XElement("User",
                 new XElement("ID", currentUser.ServerID),
@@ -490,7 +489,7 @@ namespace Ixtelin.Storage.COPProtocol
         /// <returns></returns>
         public COPRequest PutUserInfoRequest(IxtelinUser currentUser, XDocument userInfoData)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.UserInfoPut, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.UserInfoPut, COPAction.POST);
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                 new XElement("COP", new XElement("User",
                 new XElement("ID", currentUser.ServerID),
@@ -523,7 +522,7 @@ namespace Ixtelin.Storage.COPProtocol
         /// <returns></returns>
         public COPRequest PutUserInfoRequest(IxtelinUser currentUser, NameValueCollection userInfoData)
         {
-            COPRequest copRequest = new COPRequest(Emily.Common.COPProtocol.COPEndPoint.UserInfoPut, COPAction.POST);
+            COPRequest copRequest = new COPRequest(COPEndPoint.UserInfoPut, COPAction.POST);
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                 new XElement("COP", new XElement("User",
                 new XElement("ID", currentUser.ServerID),

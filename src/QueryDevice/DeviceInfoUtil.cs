@@ -4,7 +4,6 @@ namespace Ixtelin.Storage.QueryDevice
     using System.Management;
     using System.Text;
     using System.Threading;
-    using Ixtelin.ChromaConfiguration.Storage;
 
     /// <summary>
     /// Device information utility class

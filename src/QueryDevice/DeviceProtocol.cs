@@ -856,7 +856,7 @@ namespace Ixtelin.Storage.QueryDevice
                         USB.USB_NODE_INFORMATION NodeInfo;
 
                         NodeInfo = new USB.USB_NODE_INFORMATION();
-                        NodeInfo.NodeType = USB.USBNodeType.Hub;
+                        NodeInfo.NodeType = (Int32)USB.USB_HUB_NODE.UsbHub;
 
                         nBytesReturned = Marshal.SizeOf(NodeInfo);
                         IntPtr pNodeInfo = Marshal.AllocHGlobal(nBytesReturned);
@@ -1215,7 +1215,7 @@ namespace Ixtelin.Storage.QueryDevice
                     {
                         USB.USB_NODE_INFORMATION NodeInfo;
                         NodeInfo = new USB.USB_NODE_INFORMATION();
-                        NodeInfo.NodeType = USB.USBNodeType.Hub;
+                        NodeInfo.NodeType = (Int32)USB.USB_HUB_NODE.UsbHub;
 
                         nBytes = Marshal.SizeOf(NodeInfo);
 
