@@ -132,7 +132,7 @@ namespace Ixtelin.Storage
             var accountFilename = Emily.Common.Util.LastDirectoryName(account.HomeFolder);
 
             // compose a xml file name for account with .xml extension
-            var accountFile = String.Format("{0}.xml", accountFilename.ToLower());
+            var accountFile = String.Format("{0}.xml", accountFilename);
 
             // save to account list folder under current user folder
             account.SaveStorage(StorageSpec, accountFile);

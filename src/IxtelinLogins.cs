@@ -235,10 +235,10 @@ namespace Ixtelin.Storage
 
 				if (!File.Exists(loginDataPath)) continue;
 
-				// Load(string) returns null when a file is empty or unreadable, so such an entry
-				// can be added here.
+				// Load(string) returns null when a file is empty or unreadable; such a file is
+				// skipped.
 				var logins = Load(loginDataPath);
-				loginDataProjects.Add(logins);
+				if (logins != null) loginDataProjects.Add(logins);
 			}
 
 			// Newest LastLoginDate first, so the most recently used app's credentials win in

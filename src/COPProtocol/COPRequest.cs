@@ -342,10 +342,10 @@ namespace Ixtelin.Storage.COPProtocol
                     new XElement("RequestStatus",
                         new XElement("Errno", -1),
                         new XElement("Message", errMessage),
+                        new XElement("Timestamp", epochTime),
+                        new XElement("Server", "111.111.111.111"),
                         new XElement("ErrorList",
-                            new XElement("Error", new XElement("ErrorCode", (int)errorCode)))),
-                    new XElement("Timestamp", epochTime),
-                    new XElement("Server", "111.111.111.111"))
+                            new XElement("Error", new XElement("ErrorCode", (int)errorCode)))))
                 )
                 ;
         }

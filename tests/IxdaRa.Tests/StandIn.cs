@@ -1,0 +1,58 @@
+using System;
+using System.Configuration;
+using System.IO;
+using Ixtelin.Emily.Common;
+using Ixtelin.Storage;
+using Ixtelin.Stubs;
+using Xunit;
+
+namespace IxdaRa.Tests
+{
+    /// <summary>
+    /// One COP stand-in for the whole run, on the port the test config's EmilyServer names, and
+    /// storage opened as an app opens it.
+    /// </summary>
+    public class StandIn : IDisposable
+    {
+        public static readonly Uri Server = new Uri(((ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/Ixtelin.Storage.StorageSettings"))
+            .Settings.Get("EmilyServer").Value.ValueXml.InnerText);
+        public CopServer Cop { get; private set; }
+        public string DataFolder { get; private set; }
+        public IIxtelinStorage Storage { get; private set; }
+
+        public StandIn()
+        {
+            log4net.Config.XmlConfigurator.Configure();
+            DataFolder = Path.Combine(Path.GetTempPath(), "ixdara-stand-in-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataFolder);
+            Start();
+            Storage = Singleton<MainStorage>.Instance.Initialize(Storage_Project.Emily);
+        }
+
+        public void Start()
+        {
+            Cop = new CopServer();
+            Cop.Start(Server.GetLeftPart(UriPartial.Authority) + "/", DataFolder);
+        }
+
+        /// <summary>A new user on the stand-in, signed in through the library.</summary>
+        public string SignIn(string password = "secret-1")
+        {
+            string email = Guid.NewGuid().ToString("N").Substring(0, 12) + "@example.com";
+            Storage.RegisterUser(new RegisterUserRequest { ID = email, Password1 = password, Password2 = password });
+            Storage.AuthenticateForTest(email, password);
+            return email;
+        }
+
+        public void Dispose()
+        {
+            Singleton<MainStorage>.Instance.Shutdown();
+            Cop.Stop();
+        }
+    }
+
+    [CollectionDefinition("storage")]
+    public class StorageCollection : ICollectionFixture<StandIn>
+    {
+    }
+}
