@@ -311,6 +311,15 @@ namespace Ixtelin.Storage.COPProtocol
                 }
 
             }
+            finally
+            {
+                // Closing the response hands its connection back; an open one holds it, and the
+                // connection limit then stops every later request.
+                if (reader != null)
+                    reader.Close();
+                if (webResponse != null)
+                    webResponse.Close();
+            }
         }
 
         private void AbortRequest(COPErrorCode errorCode, string errMessage)

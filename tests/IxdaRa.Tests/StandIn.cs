@@ -10,12 +10,14 @@ namespace IxdaRa.Tests
 {
     /// <summary>
     /// One COP stand-in for the whole run, on the port the test config's EmilyServer names, and
-    /// storage opened as an app opens it.
+    /// storage opened as an app opens it. Mono reads application settings from the entry
+    /// assembly's config, and xunit's test domain has none, so the test config's
+    /// Ixtelin.Storage.StorageSettings section is applied here.
     /// </summary>
     public class StandIn : IDisposable
     {
-        public static readonly Uri Server = new Uri(((ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/Ixtelin.Storage.StorageSettings"))
-            .Settings.Get("EmilyServer").Value.ValueXml.InnerText);
+        private static readonly ClientSettingsSection config = (ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/Ixtelin.Storage.StorageSettings");
+        public static readonly Uri Server = new Uri(config.Settings.Get("EmilyServer").Value.ValueXml.InnerText);
         public CopServer Cop { get; private set; }
         public string DataFolder { get; private set; }
         public IIxtelinStorage Storage { get; private set; }
@@ -23,6 +25,9 @@ namespace IxdaRa.Tests
         public StandIn()
         {
             log4net.Config.XmlConfigurator.Configure();
+            SettingsBase settings = (SettingsBase)typeof(MainStorage).Assembly.GetType("Ixtelin.Storage.StorageSettings").GetProperty("Default").GetValue(null);
+            foreach (SettingElement setting in config.Settings)
+                settings[setting.Name] = Convert.ChangeType(setting.Value.ValueXml.InnerText, settings.Properties[setting.Name].PropertyType);
             DataFolder = Path.Combine(Path.GetTempPath(), "ixdara-stand-in-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             Start();
@@ -31,7 +36,8 @@ namespace IxdaRa.Tests
 
         public void Start()
         {
-            Cop = new CopServer();
+            if (Cop == null)
+                Cop = new CopServer();
             Cop.Start(Server.GetLeftPart(UriPartial.Authority) + "/", DataFolder);
         }
 
