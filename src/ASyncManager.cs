@@ -87,8 +87,9 @@ namespace Ixtelin.Storage {
                     }
                     if (keepRunning) {
                         // A deadline already passed gives zero or less, and the thread then waits
-                        // with no timeout until it is signalled.
-                        int MsToWait = (int)nextUpload.Subtract(DateTime.Now).TotalMilliseconds;
+                        // with no timeout until it is signalled. Rounded up, so a wait that ends a
+                        // fraction of a millisecond early waits once more instead of sleeping.
+                        int MsToWait = (int)Math.Ceiling(nextUpload.Subtract(DateTime.Now).TotalMilliseconds);
                         if (MsToWait > 0) {
                             _logger.Debug("SyncManager::WaitOne-{0}", MsToWait);
                             readytoRun.WaitOne(MsToWait);

@@ -487,8 +487,8 @@ namespace Ixtelin.Storage
               break;
 
             case DataSyncItemStatus.ServerOnly:
-              ok = item.DeleteLocal();
-              logger("delLCL:: {0}, name={1}", ok ? "pass" : "fail", item.ItemName);
+              ok = item.DeleteServer();
+              logger("delSRV:: {0}, name={1}", ok ? "pass" : "fail", item.ItemName);
               break;
 
             case DataSyncItemStatus.ServerDelete:
@@ -528,8 +528,8 @@ namespace Ixtelin.Storage
               break;
 
             case DataSyncItemStatus.LocalOnly:
-              ok = item.DeleteServer();
-              logger("delSRV:: {0}, name={1}", ok ? "pass" : "fail", item.ItemName);
+              ok = item.DeleteLocal();
+              logger("delLCL:: {0}, name={1}", ok ? "pass" : "fail", item.ItemName);
               break;
 
             case DataSyncItemStatus.LocalIsNewer:
