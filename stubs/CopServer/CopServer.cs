@@ -70,7 +70,6 @@ namespace Ixtelin.Stubs
         public string Prefix { get; private set; }
         public string DataFolder { get; private set; }
 
-        private readonly object sync = new object();
         private HttpListener listener;
         private int nextID = 1000;
 
@@ -106,14 +105,14 @@ namespace Ixtelin.Stubs
 
         public User FindUser(string email)
         {
-            lock (sync)
+            lock (this)
                 return Users.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Drops every token, as a server does when its sessions expire.</summary>
         public void ExpireTokens()
         {
-            lock (sync)
+            lock (this)
                 foreach (User u in Users)
                     u.Token = null;
         }
@@ -142,7 +141,7 @@ namespace Ixtelin.Stubs
             string contentType = "application/xml";
             try
             {
-                lock (sync)
+                lock (this)
                     Requests.Add(path);
                 if (path.StartsWith("data/") || path.StartsWith("avatar/") || path.StartsWith("files/"))
                 {
@@ -158,7 +157,7 @@ namespace Ixtelin.Stubs
                 {
                     XDocument request = XDocument.Load(context.Request.InputStream);
                     XElement answer;
-                    lock (sync)
+                    lock (this)
                         answer = cop(path.StartsWith("1/") ? path.Substring(2) : path, request.Root);
                     reply = answer == null ? null : Encoding.UTF8.GetBytes(new XDocument(answer).ToString());
                 }
@@ -391,7 +390,7 @@ namespace Ixtelin.Stubs
         #region files and forms
         private byte[] getFile(string path)
         {
-            lock (sync)
+            lock (this)
             {
                 if (path.StartsWith("data/"))
                 {
@@ -436,7 +435,7 @@ namespace Ixtelin.Stubs
                 else
                     post.Fields.Add(name, Encoding.UTF8.GetString(Encoding.GetEncoding("ISO-8859-1").GetBytes(value)));
             }
-            lock (sync)
+            lock (this)
                 Feedbacks.Add(post);
             Console.WriteLine("feedback: {0} fields, {1} files", post.Fields.Count, post.Files.Count);
             return "OK";

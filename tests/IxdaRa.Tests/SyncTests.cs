@@ -55,10 +55,12 @@ namespace IxdaRa.Tests
         public void LocalOnlyUploadedServerOnlyDownloadedQueuedDeleteApplied()
         {
             DateTime start = DateTime.Now.AddSeconds(-1);
+            putOnServer("gone.txt", "to delete");
+            // A queued delete counts only when it is newer than the server copy, in whole seconds.
+            System.Threading.Thread.Sleep(2000);
             writeLocal("local.txt", "from disk");
             putOnServer("server.txt", "from the cloud");
             storage.WriteSetting(spec, "both.txt", "same");
-            putOnServer("gone.txt", "to delete");
             StorageSpecification queued = new StorageSpecification { ProjectFolder = spec.ProjectFolder, SavePreference = Storage_SavePreference.ServerASync };
             storage.DeleteSetting(queued, "gone.txt");
 
