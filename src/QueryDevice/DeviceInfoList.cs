@@ -54,8 +54,8 @@ namespace Ixtelin.Storage.QueryDevice
                 return;
             }
 
-            // After RemoveAt(i) the loop still increments i, so the entry that moved into slot i
-            // is not checked; two matches in a row leave the second one in the list.
+            // After RemoveAt(i) the index steps back, so the entry that moved into slot i is
+            // checked too and every match is removed.
             for (int i = 0; i < this.Count; i++)
             {
                 DeviceInfo info = this[i];
@@ -66,7 +66,7 @@ namespace Ixtelin.Storage.QueryDevice
                         && info.SerialNumber == devInfo.SerialNumber)
                     {
                         // Device already found in list
-                        this.RemoveAt(i);
+                        this.RemoveAt(i--);
                     }
                 }
             }

@@ -782,7 +782,7 @@ namespace Ixtelin.Storage.QueryDevice
             {
                 // Skips the request header to reach the descriptor that the hub driver placed
                 // after it.
-                IntPtr pStringDesc = new IntPtr(pRequest.ToInt32() + Marshal.SizeOf(Request));     // Add Request sizeof to Request pointer to get LPTSTR Descriptor portion
+                IntPtr pStringDesc = new IntPtr(pRequest.ToInt64() + Marshal.SizeOf(Request));     // Add Request sizeof to Request pointer to get LPTSTR Descriptor portion
                 USB.USB_STRING_DESCRIPTOR StringDesc = (USB.USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(pStringDesc, typeof(USB.USB_STRING_DESCRIPTOR));
                 strRetVal = StringDesc.bString;
             }
@@ -1081,7 +1081,7 @@ namespace Ixtelin.Storage.QueryDevice
                         {
                             // The configuration descriptor starts right after the request header
                             // in the reply buffer.
-                            IntPtr pConfigPortion = new IntPtr(pRequest.ToInt32() + Marshal.SizeOf(Request));
+                            IntPtr pConfigPortion = new IntPtr(pRequest.ToInt64() + Marshal.SizeOf(Request));
                             USB.USB_CONFIGURATION_DESCRIPTOR ConfigPortion = new USB.USB_CONFIGURATION_DESCRIPTOR();
                             ConfigPortion = (USB.USB_CONFIGURATION_DESCRIPTOR)Marshal.PtrToStructure(pConfigPortion, typeof(USB.USB_CONFIGURATION_DESCRIPTOR));
 
@@ -1098,7 +1098,7 @@ namespace Ixtelin.Storage.QueryDevice
                             // interface descriptor, a HID descriptor for class 3, and its
                             // endpoints. Each step advances by the marshaled struct size, not by
                             // bLength.
-                            pConfigPortion = new IntPtr(pConfigPortion.ToInt32() + Marshal.SizeOf(ConfigPortion));
+                            pConfigPortion = new IntPtr(pConfigPortion.ToInt64() + Marshal.SizeOf(ConfigPortion));
 
                             for (int x_interface = 0; x_interface < configDesc.bNumInterfaces; x_interface++)
                             {
@@ -1115,7 +1115,7 @@ namespace Ixtelin.Storage.QueryDevice
                                 interfaceDesc.bInterfaceProtocol = InterfacePortion.bInterfaceProtocol;
                                 interfaceDesc.iInterfaceDesc = GetStringDescriptor(hPort, PortNumber, InterfacePortion.iInterface);
 
-                                pConfigPortion = new IntPtr(pConfigPortion.ToInt32() + Marshal.SizeOf(InterfacePortion));
+                                pConfigPortion = new IntPtr(pConfigPortion.ToInt64() + Marshal.SizeOf(InterfacePortion));
 
                                 // Class 3 is HID. Its class descriptor sits between the interface
                                 // descriptor and the endpoints.
@@ -1129,10 +1129,10 @@ namespace Ixtelin.Storage.QueryDevice
                                     interfaceDesc.HIDDescriptor.bCountryCode = HidPortion.bCountryCode;
                                     interfaceDesc.HIDDescriptor.bReportType = HidPortion.bReportType;
                                     interfaceDesc.HIDDescriptor.wDescriptorLength = HidPortion.wDescriptorLength;
-                                    pConfigPortion = new IntPtr(pConfigPortion.ToInt32() + Marshal.SizeOf(HidPortion));
+                                    pConfigPortion = new IntPtr(pConfigPortion.ToInt64() + Marshal.SizeOf(HidPortion));
                                 }
 
-                                pConfigPortion = new IntPtr(pConfigPortion.ToInt32());
+                                pConfigPortion = new IntPtr(pConfigPortion.ToInt64());
                                 // Reads exactly bNumEndpoints endpoint descriptors in a row for
                                 // this interface.
                                 for (int x_ep = 0; x_ep < interfaceDesc.bNumEndpoints; x_ep++)
@@ -1149,7 +1149,7 @@ namespace Ixtelin.Storage.QueryDevice
 
                                     interfaceDesc.EndpointDescriptors.Add(endPointDescriptor);
 
-                                    pConfigPortion = new IntPtr(pConfigPortion.ToInt32() + Marshal.SizeOf(EndpointPortion));
+                                    pConfigPortion = new IntPtr(pConfigPortion.ToInt64() + Marshal.SizeOf(EndpointPortion));
                                 }
                                 configDesc.InterfaceDescriptors.Add(interfaceDesc);
                             }

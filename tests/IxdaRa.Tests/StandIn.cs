@@ -50,6 +50,23 @@ namespace IxdaRa.Tests
             return email;
         }
 
+        /// <summary>Feeds the Windows API stand-in these devices and windows.</summary>
+        public void WindowsApi(string input)
+        {
+            string file = Path.Combine(DataFolder, "winapi.txt");
+            File.WriteAllText(file, input);
+            Environment.SetEnvironmentVariable("IXTELIN_WINAPI", file);
+        }
+
+        /// <summary>A new, empty file where the stand-in records posted window messages.</summary>
+        public string WindowMessages()
+        {
+            string file = Path.Combine(DataFolder, Guid.NewGuid().ToString("N") + ".msg");
+            File.WriteAllText(file, string.Empty);
+            Environment.SetEnvironmentVariable("IXTELIN_WINMSG", file);
+            return file;
+        }
+
         public void Dispose()
         {
             Singleton<MainStorage>.Instance.Shutdown();
