@@ -133,8 +133,8 @@ namespace IxdaRa.Tests
             }
             finally
             {
-                Directory.Delete(Path.Combine(other, ".."), true);
-                Directory.Delete(Path.Combine(broken, ".."), true);
+                File.Delete(Path.Combine(other, "IxtelinLoginData.xml"));
+                File.Delete(Path.Combine(broken, "IxtelinLoginData.xml"));
             }
         }
 
