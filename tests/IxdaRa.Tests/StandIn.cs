@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Ixtelin.Emily.Common;
 using Ixtelin.Storage;
 using Ixtelin.Stubs;
@@ -9,7 +11,7 @@ using Xunit;
 namespace IxdaRa.Tests
 {
     /// <summary>
-    /// One COP stand-in for the whole run, on the port the test config's EmilyServer names, and
+    /// One COP stand-in for the whole run, at the test config's EmilyServer on a free port, and
     /// storage opened as an app opens it. Mono reads application settings from the entry
     /// assembly's config, and xunit's test domain has none, so the test config's
     /// Ixtelin.Storage.StorageSettings section is applied here.
@@ -17,7 +19,7 @@ namespace IxdaRa.Tests
     public class StandIn : IDisposable
     {
         private static readonly ClientSettingsSection config = (ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/Ixtelin.Storage.StorageSettings");
-        public static readonly Uri Server = new Uri(config.Settings.Get("EmilyServer").Value.ValueXml.InnerText);
+        public static readonly Uri Server = onFreePort(config.Settings.Get("EmilyServer").Value.ValueXml.InnerText);
         public CopServer Cop { get; private set; }
         public string DataFolder { get; private set; }
         public IIxtelinStorage Storage { get; private set; }
@@ -27,11 +29,26 @@ namespace IxdaRa.Tests
             log4net.Config.XmlConfigurator.Configure();
             SettingsBase settings = (SettingsBase)typeof(MainStorage).Assembly.GetType("Ixtelin.Storage.StorageSettings").GetProperty("Default").GetValue(null);
             foreach (SettingElement setting in config.Settings)
-                settings[setting.Name] = Convert.ChangeType(setting.Value.ValueXml.InnerText, settings.Properties[setting.Name].PropertyType);
+            {
+                string value = setting.Value.ValueXml.InnerText;
+                if (setting.Name == "EmilyServer" || setting.Name == "FeedbackURL")
+                    value = new UriBuilder(value) { Port = Server.Port }.Uri.ToString();
+                settings[setting.Name] = Convert.ChangeType(value, settings.Properties[setting.Name].PropertyType);
+            }
             DataFolder = Path.Combine(Path.GetTempPath(), "ixdara-stand-in-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             Start();
             Storage = Singleton<MainStorage>.Instance.Initialize(Storage_Project.Emily);
+        }
+
+        /// <summary>The configured address on a loopback port that is free now.</summary>
+        private static Uri onFreePort(string address)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return new UriBuilder(address) { Port = port }.Uri;
         }
 
         public void Start()
