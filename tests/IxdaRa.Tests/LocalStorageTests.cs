@@ -9,12 +9,10 @@ namespace IxdaRa.Tests
     [Collection("storage")]
     public class LocalStorageTests
     {
-        private readonly StandIn standIn;
         private readonly IIxtelinStorage storage;
 
         public LocalStorageTests(StandIn standIn)
         {
-            this.standIn = standIn;
             storage = standIn.Storage;
         }
 
