@@ -22,7 +22,7 @@ namespace Ixtelin.Storage
     {
         private static readonly ILogger _logger = new Log4netLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
-        private const uint IXTELIN_BOOTLOADER_PID = 0x1105;
+        private const uint IXTELIN_BOOTLOADER_PID = 0x110D;
         private const uint IXTELIN_VENDOR_ID = 0x1532;
 
         private static string namePrevious = "UpdaterWorkList.previous.xml";

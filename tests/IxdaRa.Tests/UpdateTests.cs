@@ -119,8 +119,10 @@ namespace IxdaRa.Tests
 
             Assert.False(main.InstallConfigurator(0x0C99, out notSupported));
             Assert.True(notSupported);
+            UpdaterWorkList.Current.WorkList.Remove(firmware);
             main.InstallConfigurator(0x110D, out notSupported);
             Assert.False(notSupported);
+            Assert.Equal(UpdaterWorkAction.Install, UpdaterWorkList.Current.FindItem("Mouse Firmware").UpdateAction);
         }
 
         [Fact]
