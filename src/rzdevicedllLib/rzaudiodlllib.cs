@@ -1,3 +1,5 @@
+// Declares the interfaces of the audio device COM library, which can't be had here; the two
+// interface IDs below are not that library's own.
 using System;
 using System.Runtime.InteropServices;
 
