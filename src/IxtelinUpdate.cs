@@ -411,7 +411,7 @@ namespace Ixtelin.Storage
         /// </summary>
         public WebClient DownloadFile(string downloadAs, AsyncCompletedEventHandler downloadComplete, DownloadProgressChangedEventHandler downloadProgress)
         {
-            WebClient _wc = new WebClient();
+            WebClient _wc = null;
 
             try
             {
@@ -432,6 +432,8 @@ namespace Ixtelin.Storage
             catch (Exception e)
             {
                 _logger.Debug(e, "DNLOAD ASync failed");
+                if (_wc != null)
+                    _wc.Dispose();
                 _wc = null;
             }
 

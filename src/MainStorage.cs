@@ -584,7 +584,7 @@ namespace Ixtelin.Storage
         }
 
         internal static string __username = "test.user@example.com";
-        internal static string __password = "<TEST_PASSWORD>";
+        internal static string __password = StorageSettings.Default.TestPassword;
         public void AuthenticateForTest()
         {
             LoginRequest request = new LoginRequest();
@@ -1712,14 +1712,19 @@ namespace Ixtelin.Storage
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
 
                 FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                try
+                {
+                    StreamReader sr = new StreamReader(response.GetResponseStream());
 
-                StreamReader sr = new StreamReader(response.GetResponseStream());
+                    string data = sr.ReadToEnd();
 
-                string data = sr.ReadToEnd();
-
-                xDoc = XDocument.Parse(data);
-
-                response.Close();
+                    xDoc = XDocument.Parse(data);
+                }
+                finally
+                {
+                    // Closed also when the read or the parse throws, so the connection is freed.
+                    response.Close();
+                }
 
             }
             catch (Exception x)
@@ -2486,8 +2491,9 @@ namespace Ixtelin.Storage
         private static string downloadHeaders = "Mozilla/4.0 (Compatible; Windows NT 5.1; MSIE 6.0) (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
 
         private static string ftpHost = "ftp://updates.example/";
-        private static string ftpUserName = "<FTP_USERNAME>";
-        private static string ftpPassword = "<FTP_PASSWORD>";
+        // Read from the settings at each use, so the app's config can give the FTP account.
+        private static string ftpUserName { get { return StorageSettings.Default.FtpUserName; } }
+        private static string ftpPassword { get { return StorageSettings.Default.FtpPassword; } }
 
         private static readonly ILogger _logger = new Log4netLogger(MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -95,6 +95,33 @@ namespace Ixtelin.Storage
             }
         }
 
+        [ApplicationScopedSetting, DebuggerNonUserCode, DefaultSettingValue("<FTP_USERNAME>")]
+        public string FtpUserName
+        {
+            get
+            {
+                return (string) this["FtpUserName"];
+            }
+        }
+
+        [ApplicationScopedSetting, DebuggerNonUserCode, DefaultSettingValue("<FTP_PASSWORD>")]
+        public string FtpPassword
+        {
+            get
+            {
+                return (string) this["FtpPassword"];
+            }
+        }
+
+        [ApplicationScopedSetting, DebuggerNonUserCode, DefaultSettingValue("<TEST_PASSWORD>")]
+        public string TestPassword
+        {
+            get
+            {
+                return (string) this["TestPassword"];
+            }
+        }
+
         public override object this[string propertyName]
         {
             get

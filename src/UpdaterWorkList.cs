@@ -154,10 +154,12 @@ namespace Ixtelin.Storage
             // if skipping update, need to put panel back to previous version so vesion string doesn't update
             if (completedItem.UpdateResult == UpdaterWorkResult.Skipped)
             {
-                // Previous must be loaded and hold an item with the same name; otherwise
-                // backToPrevious is null and the next line throws.
-                var backToPrevious = Previous.FindItem(completedItem.UpdateItem);
-                completedItem.UpdateItem = backToPrevious.UpdateItem;
+                // Without a previous list, or an item of that name in it, the item keeps its own
+                // version.
+                var previous = Previous;
+                var backToPrevious = previous == null ? null : previous.FindItem(completedItem.UpdateItem);
+                if (backToPrevious != null)
+                    completedItem.UpdateItem = backToPrevious.UpdateItem;
             }
             // Counted for every result, failures included.
             UpdatesCompleted++;
@@ -418,6 +420,11 @@ namespace Ixtelin.Storage
                             }
                         }
 
+                        // The saved entry is replaced or skipped below, so a pending Install or
+                        // Update it held no longer counts.
+                        if (foundItem.UpdateAction == UpdaterWorkAction.Install || foundItem.UpdateAction == UpdaterWorkAction.Update)
+                            prev.UpdatesRequired--;
+
                         // 
                         // check to see if previous list has something newer
                         //
@@ -425,9 +432,8 @@ namespace Ixtelin.Storage
                         {
                             _logger.Debug("UpdateCheck::Upd::name={0}, vers={1}, prev={2}", item.UpdateItem.Name, item.UpdateItem.Version, foundItem.UpdateItem.Version);
 
-                            // The old entry is replaced rather than changed in place. Remove
-                            // leaves UpdatesRequired untouched, while Add counts the new Update
-                            // item.
+                            // The old entry is replaced rather than changed in place. Add counts
+                            // the new Update item.
                             item.UpdateAction = UpdaterWorkAction.Update;
                             prev.WorkList.Remove(foundItem);
                             prev.Add(item);

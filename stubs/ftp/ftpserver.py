@@ -1,7 +1,8 @@
 #!/usr/bin/python3
 """Stand-in for the update FTP server updates.example: Debian's pyftpdlib serving a folder of
-manifests on 127.0.0.1:21 with TLS on control and data, for the user and password MainStorage
-names. setup.sh beside this file installs it and makes the certificate.
+manifests on 127.0.0.1:21 with TLS on control and data, for the user and password that are the
+defaults of the library's FtpUserName and FtpPassword settings. setup.sh beside this file installs
+it and makes the certificate.
 
 usage: /usr/bin/python3 ftpserver.py FOLDER [PORT]
 """

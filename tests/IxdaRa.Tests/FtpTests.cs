@@ -61,6 +61,17 @@ namespace IxdaRa.Tests
             Assert.Equal("1.6", main.GetFTPUpdates(new IxtelinDevice(0x1532, 0x43)).Single().Version);
             Assert.Null(main.GetManifest("Missing Manifest.xml").Root);
             Assert.Empty(main.GetFTPUpdates("Missing"));
+
+            // The FTP account comes from the settings.
+            StandIn.Settings["FtpPassword"] = "not-the-password";
+            try
+            {
+                Assert.Null(main.GetManifest("Synapse Manifest.xml").Root);
+            }
+            finally
+            {
+                StandIn.Settings["FtpPassword"] = StandIn.Settings.Properties["FtpPassword"].DefaultValue;
+            }
         }
     }
 }

@@ -20,6 +20,8 @@ namespace IxdaRa.Tests
     {
         private static readonly ClientSettingsSection config = (ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/Ixtelin.Storage.StorageSettings");
         public static readonly Uri Server = onFreePort(config.Settings.Get("EmilyServer").Value.ValueXml.InnerText);
+        /// <summary>The library's StorageSettings.Default.</summary>
+        public static readonly SettingsBase Settings = (SettingsBase)typeof(MainStorage).Assembly.GetType("Ixtelin.Storage.StorageSettings").GetProperty("Default").GetValue(null);
         public CopServer Cop { get; private set; }
         public string DataFolder { get; private set; }
         public IIxtelinStorage Storage { get; private set; }
@@ -27,13 +29,12 @@ namespace IxdaRa.Tests
         public StandIn()
         {
             log4net.Config.XmlConfigurator.Configure();
-            SettingsBase settings = (SettingsBase)typeof(MainStorage).Assembly.GetType("Ixtelin.Storage.StorageSettings").GetProperty("Default").GetValue(null);
             foreach (SettingElement setting in config.Settings)
             {
                 string value = setting.Value.ValueXml.InnerText;
                 if (setting.Name == "EmilyServer" || setting.Name == "FeedbackURL")
                     value = new UriBuilder(value) { Port = Server.Port }.Uri.ToString();
-                settings[setting.Name] = Convert.ChangeType(value, settings.Properties[setting.Name].PropertyType);
+                Settings[setting.Name] = Convert.ChangeType(value, Settings.Properties[setting.Name].PropertyType);
             }
             DataFolder = Path.Combine(Path.GetTempPath(), "ixdara-stand-in-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);

@@ -76,6 +76,11 @@ namespace IxdaRa.Tests
             UpdaterWorkItem driver = UpdaterWorkList.Current.FindItem("Common Driver");
             Assert.Equal(UpdaterWorkAction.Update, driver.UpdateAction);
             Assert.Equal("1.2", driver.UpdateItem.Version);
+            // A pending entry that is replaced or skipped no longer counts.
+            manifest(Path.Combine("product", name), "driver.xml", Module("Common Driver", "1.3", "Driver", "driver.exe"));
+            Assert.True(main.CheckForUpdates(name));
+            Assert.Equal(1, UpdaterWorkList.Current.UpdatesRequired);
+            Assert.False(main.CheckForUpdates(name));
 
             Assert.False(main.CheckForUpdates("NoSuchProduct"));
             Assert.Empty(main.GetUpdateList("NoSuchProduct"));
@@ -193,6 +198,12 @@ namespace IxdaRa.Tests
             Assert.Equal(2, list.UpdatesCompleted);
             Assert.True(list.IsInstalled("Configurator"));
             Assert.False(list.IsInstalled("Other"));
+            // Not in the previous list: it keeps its own version and is still counted.
+            UpdaterWorkItem other = list.FindItem("Other");
+            other.UpdateResult = UpdaterWorkResult.Skipped;
+            list.ItemCompleted(other);
+            Assert.Equal("0.1", other.UpdateItem.Version);
+            Assert.Equal(3, list.UpdatesCompleted);
             Assert.Equal(3, UpdaterWorkList.Current.WorkList.Count);
 
             list.InstallationCompleted();
