@@ -182,7 +182,7 @@ namespace Ixtelin.Storage
                         Byte[] data = File.ReadAllBytes(fullFileName);
                         String base64Data = Convert.ToBase64String(data);
 
-                        Emily.Common.Singleton<MainStorage>.Instance.writeServerData(spec, this.LocalItem.Name, base64Data, SettingEncoding.Binary);
+                        success = Emily.Common.Singleton<MainStorage>.Instance.writeServerData(spec, this.LocalItem.Name, base64Data, SettingEncoding.Binary);
                     }
 
                     // The server result is read back from spec after writeServerData has run.

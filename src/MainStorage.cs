@@ -985,7 +985,6 @@ namespace Ixtelin.Storage
                 if (spec.SavePreference != Storage_SavePreference.LocalOnly)
                 {
                     deleteServer(spec, settingName);
-                    spec.SaveResultServer = Storage_SaveResult.Success;
                 }
             }
         }
@@ -1061,6 +1060,7 @@ namespace Ixtelin.Storage
                 {
                     StorageSetting item = StorageSetting.StorageDelete(spec, settingName);
                     item.QueueForServer();
+                    spec.SaveResultServer = Storage_SaveResult.Success_QueuedForServer;
                 }
                 else
                 {
@@ -1332,7 +1332,6 @@ namespace Ixtelin.Storage
             SettingDefinition result = checkServer(spec, settingName);
             if (result == null)
             {
-                spec.LoadResultServer = Storage_LoadResult.Failed_ServerNotAvailable;
                 readLocal(spec, settingName, out settingValue);
                 return;
             }
@@ -1387,6 +1386,11 @@ namespace Ixtelin.Storage
             List<SettingDefinition> server = EnumerateServer(spec.ServerName, settingName);
             if (server == null || server.Count != 1)
             {
+                // Only a list that did not come back is a server failure. A null result also
+                // sends the read to the local copy when the name is not listed once, or, below,
+                // when the server copy is not more than ten seconds newer.
+                if (server == null)
+                    spec.LoadResultServer = Storage_LoadResult.Failed_ServerNotAvailable;
                 return null;
             }
 

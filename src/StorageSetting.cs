@@ -64,7 +64,7 @@ namespace Ixtelin.Storage
       CurrentUser = rz.Singleton<MainStorage>.Instance.CurrentUser;
       StorageSpec = storageSpec;
       SettingName = settingName;
-      SettingType = typeof(string).GetType().ToString();
+      SettingType = typeof(string).ToString();
       if (string.IsNullOrEmpty(settingValue))
       {
         EncodedValue = string.Empty;
@@ -87,7 +87,7 @@ namespace Ixtelin.Storage
       CurrentUser = rz.Singleton<MainStorage>.Instance.CurrentUser;
       StorageSpec = storageSpec;
       SettingName = settingName;
-      SettingType = typeof(byte[]).GetType().ToString();
+      SettingType = typeof(byte[]).ToString();
       EncodedValue = (settingValue == null) ? string.Empty : Convert.ToBase64String(settingValue);
       Encoding = SettingEncoding.Binary;
     }

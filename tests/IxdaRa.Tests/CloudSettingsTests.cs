@@ -98,6 +98,9 @@ namespace IxdaRa.Tests
             Assert.Equal(SettingStatus.NotAuthenticated, main.GetSetting(new GetSettingRequest(spec.ServerName, "text.txt")).Status);
             main.DeleteServerSetting(spec, "text.txt");
             Assert.Equal(Storage_SaveResult.Failed_NotAuthenticated, spec.SaveResultServer);
+            Assert.False(new DataSyncItem(new FileInfo(spec.GetFilename("text.txt"))).Upload(Path.GetDirectoryName(spec.FolderName)));
+            storage.DeleteSetting(spec, "text.txt");
+            Assert.Equal(Storage_SaveResult.Failed_NotAuthenticated, spec.SaveResultServer);
             Assert.Empty(storage.EnumerateServer(spec.ServerName, ""));
             Assert.Empty(storage.GetSettingsInfo(spec));
         }
