@@ -55,6 +55,8 @@ namespace Ixtelin.Storage.QueryDevice
                                 _logger.Debug("{0}: Failed to get serial number: [{1}]", MethodBase.GetCurrentMethod().Name, exrih2.Message);
                             }
                         }
+                        // next device; enumerating past the last one throws and ends the walk
+                        index++;
                     }
                     catch (Exception ex)
                     {

@@ -366,8 +366,11 @@ namespace Ixtelin.Storage.QueryDevice
             bool retVal = false;
             serialNumber = "0";
             // With several BIOS entries the last one wins, and both the serial and the result come
-            // from that last entry.
-            foreach (ManagementObject queryObj in searcher.Get())
+            // from that last entry. The searcher, its results and each object hold WMI resources
+            // and are disposed.
+            using (searcher)
+            using (ManagementObjectCollection results = searcher.Get())
+            foreach (ManagementObject queryObj in results)
             {
                 try
                 {
@@ -379,6 +382,10 @@ namespace Ixtelin.Storage.QueryDevice
                 catch
                 {
                     retVal = false;
+                }
+                finally
+                {
+                    queryObj.Dispose();
                 }
             }
 

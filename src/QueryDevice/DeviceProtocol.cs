@@ -225,7 +225,7 @@ namespace Ixtelin.Storage.QueryDevice
         public bool GetSerialNumber(string strVid, string strPid, string strMINum, ref byte[] serialNumberBuffer, Int32 nLength)
         {
             // fill serialNumberBuffer with 0's
-            for (UInt32 uIndex = 0; uIndex < nLength; uIndex++)
+            for (UInt32 uIndex = 0; null != serialNumberBuffer && uIndex < nLength; uIndex++)
             {
                 serialNumberBuffer[uIndex] = 0;
             }
