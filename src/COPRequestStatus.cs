@@ -96,7 +96,7 @@ namespace Ixtelin.Storage
                     {
                         this.Errno = parseErrNo;
                         this.Message = messageNode.Value;
-                        this.ServerTimeUTC = TimeManager.EmilyTimeToLocalTime(timestampNode.Value);
+                        this.ServerTimeUTC = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(parseTs);
                         this.ServerIP = serverNode.Value;
 
                         if (errListNode != null)

@@ -103,8 +103,8 @@ namespace Ixtelin.Storage
 		}
 
 		/// <summary>
-		/// Any exception in the steps below is logged at debug level and not rethrown, and the
-		/// returned text is the same either way.
+		/// Any exception in the steps below is logged at debug level and not rethrown; its message
+		/// is then returned in place of "Submit OK".
 		/// </summary>
 		public string SubmitReport()
 		{
@@ -122,6 +122,13 @@ namespace Ixtelin.Storage
 			catch (Exception ex)
 			{
 				_logger.Debug(ex, "SubmitReport::failed", new object[0]);
+				result = ex.Message;
+			}
+			finally
+			{
+				// The zip in the temp folder is only needed for the post.
+				if (!string.IsNullOrEmpty(zipFileData))
+					File.Delete(zipFileData);
 			}
 			return result;
 		}

@@ -743,11 +743,11 @@ namespace Ixtelin.Storage
                 {
                     COPRequest logoutReq = COPManager.Instance.GetLogoutRequest(CurrentUser);
                     logoutReq.Execute();
-                    ResetCurrentUser();
                 }
                 catch(Exception)
                 {
                 }
+                ResetCurrentUser();
             }
         }
 
@@ -1643,9 +1643,10 @@ namespace Ixtelin.Storage
         {
             try
             {
-                Image image = Image.FromFile(imageFile);
-
-                return PutAvatar(image);
+                using (Image image = Image.FromFile(imageFile))
+                {
+                    return PutAvatar(image);
+                }
             }
             catch (Exception x)
             {

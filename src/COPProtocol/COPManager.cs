@@ -500,7 +500,7 @@ namespace Ixtelin.Storage.COPProtocol
             // elements are all merged into this one.
             foreach (XElement child in userInfoData.Descendants("User").Elements())
             {
-                string userElementName = child.Name.LocalName.ToLower();
+                string userElementName = child.Name.LocalName.ToLowerInvariant();
                 // Names are lowercased before the lookup, so removeList entries must stay
                 // lowercase. For example, "ZipCode" and "ZIPCODE" are both dropped. Filtering "id"
                 // keeps the ID taken from currentUser as the only ID.
@@ -532,7 +532,7 @@ namespace Ixtelin.Storage.COPProtocol
             foreach (string key in userInfoData.AllKeys)
             {
                 // Same case-insensitive filter as the XDocument overload.
-                if (!removeList.Contains(key.ToLower()))
+                if (!removeList.Contains(key.ToLowerInvariant()))
                 {
                     // For a key with several values, the indexer returns them joined by commas.
                     // For example, "a" and "b" become "a,b".
