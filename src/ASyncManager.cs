@@ -17,7 +17,7 @@ namespace Ixtelin.Storage {
         #endregion
 
         private Thread _mainThread;
-        private AutoResetEvent readytoRun { get; set; }
+        private AutoResetEvent readyToRun { get; set; }
         private AutoResetEvent flushComplete { get; set; }
         private bool keepRunning { get; set; }
         private bool runAsyncManager { get; set; }
@@ -38,10 +38,10 @@ namespace Ixtelin.Storage {
             // AutoResetEvent starts unsignalled, so the thread's first wait blocks until start()
             // or stop() signals it.
             if (runAsyncManager) {
-                readytoRun = new AutoResetEvent(false);
+                readyToRun = new AutoResetEvent(false);
                 flushComplete = new AutoResetEvent(false);
                 keepRunning = true;
-                readytoRun.Reset();
+                readyToRun.Reset();
                 _mainThread = new Thread(Execute);
                 _mainThread.Name = string.Format("SyncManager::{0}", Process.GetCurrentProcess().Id);
                 _mainThread.Start();
@@ -71,12 +71,12 @@ namespace Ixtelin.Storage {
         public void start() {
             nextUpload = DateTime.Now.AddMilliseconds(timerAsyncSave);
             _logger.Debug("SyncManager::Start Upload {0:HH:mm:ss.fff}", nextUpload);
-            readytoRun.Set();
+            readyToRun.Set();
         }
 
         private void stop() {
             keepRunning = false;
-            readytoRun.Set();
+            readyToRun.Set();
         }
 
         private void Execute() {
@@ -89,14 +89,14 @@ namespace Ixtelin.Storage {
                         // A deadline already passed gives zero or less, and the thread then waits
                         // with no timeout until it is signalled. Rounded up, so a wait that ends a
                         // fraction of a millisecond early waits once more instead of sleeping.
-                        int MsToWait = (int)Math.Ceiling(nextUpload.Subtract(DateTime.Now).TotalMilliseconds);
-                        if (MsToWait > 0) {
-                            _logger.Debug("SyncManager::WaitOne-{0}", MsToWait);
-                            readytoRun.WaitOne(MsToWait);
+                        int msToWait = (int)Math.Ceiling(nextUpload.Subtract(DateTime.Now).TotalMilliseconds);
+                        if (msToWait > 0) {
+                            _logger.Debug("SyncManager::WaitOne-{0}", msToWait);
+                            readyToRun.WaitOne(msToWait);
                         }
                         else {
                             _logger.Debug("SyncManager::Sleep");
-                            readytoRun.WaitOne();
+                            readyToRun.WaitOne();
                         }
                     }
                 } catch (ThreadAbortException) {

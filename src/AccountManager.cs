@@ -90,12 +90,12 @@ namespace Ixtelin.Storage
                            token = (string)rec.Element("Token") ?? String.Empty
                        };
 
-            var piece = data.FirstOrDefault();
+            var userInfo = data.FirstOrDefault();
 
             String serverID;
             String serverToken;
 
-            if (piece == null)
+            if (userInfo == null)
             {
                 // no server ID or token we offer emily limited services whether it is online or offline
                 if (isOfflineMode)
@@ -110,8 +110,8 @@ namespace Ixtelin.Storage
             }
             else
             {
-                serverID = piece.id;
-                serverToken = piece.token;
+                serverID = userInfo.id;
+                serverToken = userInfo.token;
             }
 
             var user = new IxtelinUser(request, serverID, serverToken, isOfflineMode);

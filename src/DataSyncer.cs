@@ -211,8 +211,8 @@ namespace Ixtelin.Storage
     private bool getServer()
     {
       var path = StorageSpec.ServerName + "%";
-      var servefiles = rz.Singleton<MainStorage>.Instance.EnumerateServer(path, "");
-      if (servefiles == null)
+      var serverFiles = rz.Singleton<MainStorage>.Instance.EnumerateServer(path, "");
+      if (serverFiles == null)
       {
         logger("FAIL - network error, spec={0}", path);
         return false;
@@ -221,7 +221,7 @@ namespace Ixtelin.Storage
       DataSyncItem item;
       string localFolder;
 
-      foreach (var sf in servefiles)
+      foreach (var sf in serverFiles)
       {
         logger("SRVR time={0:yyyy/MM/dd HH:mm:ss}, name={1}, path={2}", sf.LocalTime, sf.Name, sf.Path);
 

@@ -80,7 +80,7 @@ namespace Ixtelin.Storage
 		public Feedback()
 		{
 			formData = new NameValueCollection();
-			zipFileData = null;
+			zipFileName = null;
 			LogPath = null;
 			Product = FeedbackProduct.Mel;
 			Category = FeedbackCategory.BugReport;
@@ -127,8 +127,8 @@ namespace Ixtelin.Storage
 			finally
 			{
 				// The zip in the temp folder is only needed for the post.
-				if (!string.IsNullOrEmpty(zipFileData))
-					File.Delete(zipFileData);
+				if (!string.IsNullOrEmpty(zipFileName))
+					File.Delete(zipFileName);
 			}
 			return result;
 		}
@@ -222,29 +222,29 @@ namespace Ixtelin.Storage
 		{
 			if (string.IsNullOrEmpty(LogPath) || !Directory.Exists(LogPath))
 			{
-				zipFileData = null;
+				zipFileName = null;
 				return;
 			}
 			try
 			{
 				string tmpdir = Path.GetTempPath();
 				string tmpfilename = Guid.NewGuid().ToString() + ".zip";
-				zipFileData = Path.Combine(tmpdir, tmpfilename);
-				string produpath = Path.Combine(Singleton<MainStorage>.Instance.ProjectFolder(), "ProductUpdates");
-				string produrpath1 = Path.Combine(produpath, "UpdaterWorkList.current.xml");
-				string produrpath2 = Path.Combine(produpath, "UpdaterWorkList.previous.xml");
-				using (ZipFile zip = new ZipFile(zipFileData))
+				zipFileName = Path.Combine(tmpdir, tmpfilename);
+				string productUpdatesFolder = Path.Combine(Singleton<MainStorage>.Instance.ProjectFolder(), "ProductUpdates");
+				string currentWorkListFile = Path.Combine(productUpdatesFolder, "UpdaterWorkList.current.xml");
+				string previousWorkListFile = Path.Combine(productUpdatesFolder, "UpdaterWorkList.previous.xml");
+				using (ZipFile zip = new ZipFile(zipFileName))
 				{
 					// Logs go under "FeedbackLogs". Each update work list is added under
 					// "ProductUpdates" only if it exists.
 					zip.AddDirectory(LogPath, "FeedbackLogs");
-					if (File.Exists(produrpath1))
+					if (File.Exists(currentWorkListFile))
 					{
-						zip.AddFile(produrpath1, "ProductUpdates");
+						zip.AddFile(currentWorkListFile, "ProductUpdates");
 					}
-					if (File.Exists(produrpath2))
+					if (File.Exists(previousWorkListFile))
 					{
-						zip.AddFile(produrpath2, "ProductUpdates");
+						zip.AddFile(previousWorkListFile, "ProductUpdates");
 					}
 					zip.Save();
 				}
@@ -252,7 +252,7 @@ namespace Ixtelin.Storage
 			catch (Exception ex)
 			{
 				_logger.Debug(ex, "CreateZip failed", new object[0]);
-				zipFileData = null;
+				zipFileName = null;
 			}
 		}
 
@@ -262,9 +262,9 @@ namespace Ixtelin.Storage
 			form.URL = StorageSettings.Default.FeedbackURL;
 			form.FormData = formData;
 			// The file is attached only when copyLogs produced a zip.
-			if (!string.IsNullOrEmpty(zipFileData))
+			if (!string.IsNullOrEmpty(zipFileName))
 			{
-				form.AddFile("zip_log", zipFileData);
+				form.AddFile("zip_log", zipFileName);
 			}
 			form.Submit();
 		}
@@ -391,7 +391,7 @@ namespace Ixtelin.Storage
 
 		private NameValueCollection formData;
 
-		private string zipFileData;
+		private string zipFileName;
 
 		private static readonly ILogger _logger = new Log4netLogger(MethodBase.GetCurrentMethod().DeclaringType);
 

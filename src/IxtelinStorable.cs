@@ -45,9 +45,9 @@ namespace Ixtelin.Storage
 
                 // The stream is rewound after writing so the reader sees the XML from the start.
                 memoryStream.Position = 0;
-                var stream2 = new StreamReader(memoryStream);
+                var reader = new StreamReader(memoryStream);
 
-                xmlContent = stream2.ReadToEnd();
+                xmlContent = reader.ReadToEnd();
             }
 
             Singleton<MainStorage>.Instance.WriteSetting(spec, objectName, xmlContent);

@@ -363,9 +363,9 @@ namespace Ixtelin.Storage
                             break;
                     }
                 }
-                catch (Exception _e)
+                catch (Exception ex)
                 {
-                    _logger.Debug(_e, "{0}: {1}", System.Reflection.MethodBase.GetCurrentMethod().Name, e);
+                    _logger.Debug(ex, "{0}: {1}", System.Reflection.MethodBase.GetCurrentMethod().Name, e);
                 }
             }
         }
@@ -381,7 +381,7 @@ namespace Ixtelin.Storage
             try
             {
                 // parse Vid_Pid list
-                List<RzVidPid> _usbVidPidList = new List<RzVidPid>();
+                List<RzVidPid> usbVidPidList = new List<RzVidPid>();
                 string[] usbVidPidStrings = vidPidListString.Split(';');
 
                 foreach (string vidPidString in usbVidPidStrings)
@@ -390,12 +390,12 @@ namespace Ixtelin.Storage
                     // An element with no '/' throws IndexOutOfRangeException here, which the catch
                     // below handles.
                     string pid = vidPidString.Split('/')[1].Trim();
-                    _usbVidPidList.Add(new RzVidPid(vid, pid));
+                    usbVidPidList.Add(new RzVidPid(vid, pid));
                 }
 
                 // The list is assigned only after every pair parses, so a failure never leaves a
                 // partial list.
-                this.USBVidPidList = _usbVidPidList;
+                this.USBVidPidList = usbVidPidList;
             }
             catch (Exception e)
             {
@@ -411,33 +411,33 @@ namespace Ixtelin.Storage
         /// </summary>
         public WebClient DownloadFile(string downloadAs, AsyncCompletedEventHandler downloadComplete, DownloadProgressChangedEventHandler downloadProgress)
         {
-            WebClient _wc = null;
+            WebClient client = null;
 
             try
             {
-                _wc = new System.Net.WebClient();
+                client = new System.Net.WebClient();
                 _logger.Debug("Download from {0}", this.DownloadURL);
 
                 if (downloadComplete != null)
-                    _wc.DownloadFileCompleted += new AsyncCompletedEventHandler(downloadComplete.Invoke);
+                    client.DownloadFileCompleted += new AsyncCompletedEventHandler(downloadComplete.Invoke);
 
                 if (downloadProgress != null)
-                    _wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(downloadProgress.Invoke);
+                    client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(downloadProgress.Invoke);
 
-                Uri _uri = new System.Uri(this.DownloadURL);
+                Uri uri = new System.Uri(this.DownloadURL);
                 // Errors that happen after the download has started do not reach the catch below;
                 // they reach downloadComplete through its Error property.
-                _wc.DownloadFileAsync(_uri, downloadAs);
+                client.DownloadFileAsync(uri, downloadAs);
             }
             catch (Exception e)
             {
                 _logger.Debug(e, "DNLOAD ASync failed");
-                if (_wc != null)
-                    _wc.Dispose();
-                _wc = null;
+                if (client != null)
+                    client.Dispose();
+                client = null;
             }
 
-            return _wc;
+            return client;
         }
 
         /// <summary>

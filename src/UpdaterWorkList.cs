@@ -387,11 +387,11 @@ namespace Ixtelin.Storage
                             }
                             else
                             {
-                                string cur_firmware_ver;
-                                if (GetFirmwareVersion(IXTELIN_VENDOR_ID, pid, out cur_firmware_ver))
+                                string currentFirmwareVersion;
+                                if (GetFirmwareVersion(IXTELIN_VENDOR_ID, pid, out currentFirmwareVersion))
                                 {
                                     var newWorkItem = new UpdaterWorkItem(item);
-                                    newWorkItem.UpdateItem.Version = cur_firmware_ver;
+                                    newWorkItem.UpdateItem.Version = currentFirmwareVersion;
                                     if (item.IsNewer(newWorkItem.UpdateItem.Version))
                                         updateRequired = true;
                                 }
@@ -413,10 +413,10 @@ namespace Ixtelin.Storage
                         // if firmware, refresh version info in list
                         if (item.UpdateItem.ModuleType == "Firmware")
                         {
-                            string cur_firmware_ver = "0.0.0.0";
-                            if (IXTELIN_BOOTLOADER_PID == pid || GetFirmwareVersion(IXTELIN_VENDOR_ID, pid, out cur_firmware_ver))
+                            string currentFirmwareVersion = "0.0.0.0";
+                            if (IXTELIN_BOOTLOADER_PID == pid || GetFirmwareVersion(IXTELIN_VENDOR_ID, pid, out currentFirmwareVersion))
                             {
-                                foundItem.UpdateItem.Version = cur_firmware_ver;
+                                foundItem.UpdateItem.Version = currentFirmwareVersion;
                             }
                         }
 

@@ -62,8 +62,8 @@ namespace Ixtelin.Storage.COPProtocol
             // path, such as setting/get, not by the HTTP verb.
             COPRequest copRequest = new COPRequest(COPEndPoint.SettingGet, COPAction.POST);
 
-            string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
+            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
+            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
 
             // A get sends an empty Data element, whereas the list request omits Data entirely.
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
@@ -71,7 +71,7 @@ namespace Ixtelin.Storage.COPProtocol
                     new XElement("Token", user.ServerToken)),
                 new XElement("Setting", new XElement("Name", request.Name), new XElement("Path", request.Path),
                     new XElement("Data", string.Empty)), new XElement("Product",
-                    new XElement("Name", ProductName), new XElement("Version", Version))));
+                    new XElement("Name", productName), new XElement("Version", version))));
 
             return copRequest;
         }
@@ -80,16 +80,16 @@ namespace Ixtelin.Storage.COPProtocol
         {
             COPRequest copRequest = new COPRequest(COPEndPoint.SettingPut, COPAction.POST);
 
-            string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
+            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
+            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
 
             // Only the put request carries Encoding next to Data.
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                 new XElement("COP", new XElement("User", new XElement("ID", user.ServerID),
                 new XElement("Token", user.ServerToken)), new XElement("Setting", new XElement("Name", request.Name),
                 new XElement("Path", request.Path), new XElement("Data", request.Data), new XElement("Encoding", request.Encoding)),
-                new XElement("Product", new XElement("Name", ProductName),
-                new XElement("Version", Version))));
+                new XElement("Product", new XElement("Name", productName),
+                new XElement("Version", version))));
 
             return copRequest;
         }
@@ -98,14 +98,14 @@ namespace Ixtelin.Storage.COPProtocol
         {
             COPRequest copRequest = new COPRequest(COPEndPoint.SettingDelete, COPAction.POST);
 
-            string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
+            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
+            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
 
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                 new XElement("COP", new XElement("User", new XElement("ID", user.ServerID),
                 new XElement("Token", user.ServerToken)), new XElement("Setting", new XElement("Name", name),
-                new XElement("Path", path), new XElement("Data", string.Empty)), new XElement("Product", new XElement("Name", ProductName),
-                new XElement("Version", Version))));
+                new XElement("Path", path), new XElement("Data", string.Empty)), new XElement("Product", new XElement("Name", productName),
+                new XElement("Version", version))));
 
             return copRequest;
         }
@@ -114,14 +114,14 @@ namespace Ixtelin.Storage.COPProtocol
         {
             COPRequest copRequest = new COPRequest(COPEndPoint.SettingList, COPAction.POST);
 
-            string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
+            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
+            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
 
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                 new XElement("COP", new XElement("User", new XElement("ID", user.ServerID),
                    new XElement("Token", user.ServerToken)), new XElement("Setting", new XElement("Name", NameExpression),
-                   new XElement("Path", PathExpression)), new XElement("Product", new XElement("Name", ProductName),
-                   new XElement("Version", Version))));
+                   new XElement("Path", PathExpression)), new XElement("Product", new XElement("Name", productName),
+                   new XElement("Version", version))));
 
             return copRequest;
         }
@@ -134,7 +134,7 @@ namespace Ixtelin.Storage.COPProtocol
             COPRequest copRequest = new COPRequest(COPEndPoint.Register, COPAction.POST);
 
             //Feth Locale with Language= [en|zh|ja|ko|th|vi...]
-            string Language = Emily.Common.CLocalization.getInstance().getLocaleRegisterCode();
+            string language = Emily.Common.CLocalization.getInstance().getLocaleRegisterCode();
 
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                  new XElement("COP",
@@ -142,7 +142,7 @@ namespace Ixtelin.Storage.COPProtocol
                        new XElement("ID", request.ID),
                        new XElement("Password1", request.Password1),
                        new XElement("Password2", request.Password2),
-                       new XElement("Language", Language))
+                       new XElement("Language", language))
                        )
                     );
 
@@ -166,8 +166,8 @@ namespace Ixtelin.Storage.COPProtocol
             //
             // Synapse Device to deal here
             //
-            string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
+            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
+            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
 
             //    
             // Send PID
@@ -416,8 +416,8 @@ namespace Ixtelin.Storage.COPProtocol
             //
             // Synapse Device to deal here
             //
-            string ProductName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string Version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
+            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
+            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
 
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                    new XElement("COP", new XElement("User",

@@ -50,9 +50,9 @@ namespace Ixtelin.Storage.QueryDevice
                                 _logger.Debug("{0}: Got serial number: [{1}]", MethodBase.GetCurrentMethod().Name, serial);
                                 break;
                             }
-                            catch (Exception exrih2)
+                            catch (Exception ex)
                             {
-                                _logger.Debug("{0}: Failed to get serial number: [{1}]", MethodBase.GetCurrentMethod().Name, exrih2.Message);
+                                _logger.Debug("{0}: Failed to get serial number: [{1}]", MethodBase.GetCurrentMethod().Name, ex.Message);
                             }
                         }
                         // next device; enumerating past the last one throws and ends the walk
@@ -65,9 +65,9 @@ namespace Ixtelin.Storage.QueryDevice
                     }
                 }
             }
-            catch (Exception exld)
+            catch (Exception ex)
             {
-                _logger.Debug("{0}: [{1}]", MethodBase.GetCurrentMethod().Name, exld.Message);
+                _logger.Debug("{0}: [{1}]", MethodBase.GetCurrentMethod().Name, ex.Message);
             }
             serialNumber = serial;
             return result;

@@ -419,8 +419,8 @@ namespace Ixtelin.Storage.QueryDevice
             // call's own result is not checked.
             uint productID = 0;
 
-            DeviceProtocol cusDeviceProtocol = new DeviceProtocol();
-            cusDeviceProtocol.GetBootloaderDevicePID(strVid, strPid, out productID);
+            DeviceProtocol deviceProtocol = new DeviceProtocol();
+            deviceProtocol.GetBootloaderDevicePID(strVid, strPid, out productID);
 
             return productID;
         }

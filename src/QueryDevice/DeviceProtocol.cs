@@ -363,7 +363,7 @@ namespace Ixtelin.Storage.QueryDevice
             USB.SP_DEVINFO_DATA devInfoData;
             USB.SP_DEVICE_INTERFACE_DETAIL_DATA ifaceDetailData;
             Int32 devInfoSize, bufferSize;
-            string m_DevicePath = null;
+            string devicePath = null;
             bool bFound = false;
 
             while (true)
@@ -394,11 +394,11 @@ namespace Ixtelin.Storage.QueryDevice
                 if (USB.SetupDiGetDeviceInterfaceDetail(hIxtelinDevInfo, ref ifaceData, ref ifaceDetailData, bufferSize, ref devInfoSize, ref devInfoData))
                 {
                     // get path to device
-                    m_DevicePath = ifaceDetailData.DevicePath;
+                    devicePath = ifaceDetailData.DevicePath;
 
                     // The first HID interface whose path matches wins. Enumeration ends with
                     // bResult false once SetupDiEnumDeviceInterfaces runs out of entries.
-                    if (IsMatchedDeviceId(m_DevicePath, strVid, strPid, strMINum))
+                    if (IsMatchedDeviceId(devicePath, strVid, strPid, strMINum))
                     {
                         bFound = true;
                         break;
@@ -411,7 +411,7 @@ namespace Ixtelin.Storage.QueryDevice
                 // Opened with no read or write access. Feature reports still work through such a
                 // handle, and it can be opened even for keyboard and mouse collections that the
                 // system holds exclusively.
-                IntPtr hDevice = USB.CreateFile(m_DevicePath,
+                IntPtr hDevice = USB.CreateFile(devicePath,
                                                     0,
                                                     USB.FILE_SHARE_READ | USB.FILE_SHARE_WRITE,
                                                     IntPtr.Zero,
@@ -543,10 +543,10 @@ namespace Ixtelin.Storage.QueryDevice
         /// </summary>
         public static bool IsMatchedDeviceId(string strDevicePath, string strVid, string strPid, string strMINum)
         {
-            bool is_flag = false;
+            bool isMatch = false;
             if (String.IsNullOrEmpty(strDevicePath))
             {
-                return is_flag;
+                return isMatch;
             }
 
             String strDevicePathUp = strDevicePath.ToUpper();
@@ -556,11 +556,11 @@ namespace Ixtelin.Storage.QueryDevice
             {
                 if (String.IsNullOrEmpty(strMINum) || strDevicePathUp.IndexOf(strMINum.ToUpper()) >= 0)
                 {
-                    is_flag = true;
+                    isMatch = true;
                 }
             }
 
-            return is_flag;
+            return isMatch;
         }
 
         /// <summary>
