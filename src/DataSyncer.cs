@@ -97,8 +97,7 @@ namespace Ixtelin.Storage
     /// </summary>
     public bool IsSyncComplete()
     {
-      var status = Status;
-      if (status == DataSyncStatus.SyncComplete) { return true; }
+      if (Status == DataSyncStatus.SyncComplete) { return true; }
       return false;
     }
 
@@ -409,8 +408,7 @@ namespace Ixtelin.Storage
         return false;
       }
 
-      var result = StorageSettings.Default.AutoDataSync;
-      if (result) { return true; }
+      if (StorageSettings.Default.AutoDataSync) { return true; }
       return false;
     }
 

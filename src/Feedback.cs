@@ -117,11 +117,11 @@ namespace Ixtelin.Storage
 				fillFields();
 				copyLogs();
 				sendReport();
-				_logger.Debug("SubmitReport::complete", new object[0]);
+				_logger.Debug("SubmitReport::complete");
 			}
 			catch (Exception ex)
 			{
-				_logger.Debug(ex, "SubmitReport::failed", new object[0]);
+				_logger.Debug(ex, "SubmitReport::failed");
 				result = ex.Message;
 			}
 			finally
@@ -251,7 +251,7 @@ namespace Ixtelin.Storage
 			}
 			catch (Exception ex)
 			{
-				_logger.Debug(ex, "CreateZip failed", new object[0]);
+				_logger.Debug(ex, "CreateZip failed");
 				zipFileName = null;
 			}
 		}

@@ -230,8 +230,7 @@ namespace Ixtelin.Storage
                         case "installationflag":
                             // Any value other than "forced", such as "normal" or a misspelling,
                             // becomes Normal.
-                            string ifValue = e.Value.ToLower();
-                            switch (ifValue)
+                            switch (e.Value.ToLower())
                             {
                                 case "forced":
                                     this.InstallationFlag = InstallationFlagType.Forced;
@@ -419,10 +418,10 @@ namespace Ixtelin.Storage
                 _logger.Debug("Download from {0}", this.DownloadURL);
 
                 if (downloadComplete != null)
-                    client.DownloadFileCompleted += new AsyncCompletedEventHandler(downloadComplete.Invoke);
+                    client.DownloadFileCompleted += downloadComplete;
 
                 if (downloadProgress != null)
-                    client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(downloadProgress.Invoke);
+                    client.DownloadProgressChanged += downloadProgress;
 
                 Uri uri = new System.Uri(this.DownloadURL);
                 // Errors that happen after the download has started do not reach the catch below;

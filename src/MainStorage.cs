@@ -1768,7 +1768,6 @@ namespace Ixtelin.Storage
                 Uri uri = new Uri(ftpHost + ixtelinUpdate.DownloadURL);
 
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(uri);
-                request = (FtpWebRequest)WebRequest.Create(uri);
                 request.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
                 request.Method = System.Net.WebRequestMethods.Ftp.DownloadFile;
                 request.UseBinary = true;
@@ -1830,7 +1829,6 @@ namespace Ixtelin.Storage
                 Uri uri = new Uri(ftpHost + ixtelinUpdate.DownloadURL);
 
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(uri);
-                request = (FtpWebRequest)WebRequest.Create(uri);
 
                 request.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
@@ -2005,7 +2003,7 @@ namespace Ixtelin.Storage
                     {
                         progressCallback = new DownloadProgressChangedEventHandler(DownloadProgressCallback);
                     }
-                    client.DownloadProgressChanged += progressCallback.Invoke;
+                    client.DownloadProgressChanged += progressCallback;
                     client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(DownloadCompletionCallback);
                     downloadDetails.DownloadPath = combineInFolder(destinationPath, filename);
                     try
@@ -2040,7 +2038,7 @@ namespace Ixtelin.Storage
                     _logger.Debug("{0}: Begin download of [{1}]", MethodBase.GetCurrentMethod().Name, downloadDetails.DownloadPath);
                     DateTime startDownload = DateTime.Now;
 
-                    client.DownloadFileAsync(new Uri(ixtelinUpdate.DownloadURL), downloadDetails.DownloadPath, (object)downloadDetails);
+                    client.DownloadFileAsync(new Uri(ixtelinUpdate.DownloadURL), downloadDetails.DownloadPath, downloadDetails);
                     downloadDetails.CompletedEvent.WaitOne();
 
                     TimeSpan totalTime = DateTime.Now.Subtract(startDownload);

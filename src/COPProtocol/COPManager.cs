@@ -166,9 +166,6 @@ namespace Ixtelin.Storage.COPProtocol
             //
             // Synapse Device to deal here
             //
-            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
-
             //    
             // Send PID
             //
@@ -416,9 +413,6 @@ namespace Ixtelin.Storage.COPProtocol
             //
             // Synapse Device to deal here
             //
-            string productName = Emily.Common.Singleton<MainStorage>.Instance.Project.ToString();
-            string version = string.Empty; 			//Version=string.Empty and we only said Name=Synapse
-
             copRequest.RequestData = new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                    new XElement("COP", new XElement("User",
                        new XElement("ID", user.ServerID),

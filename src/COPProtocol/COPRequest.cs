@@ -209,10 +209,7 @@ namespace Ixtelin.Storage.COPProtocol
 
             // Combines another handler with the process-wide callback on every send rather than
             // replacing it, so the delegate chain grows with each request.
-            System.Net.ServicePointManager.ServerCertificateValidationCallback =
-                System.Delegate.Combine(System.Net.ServicePointManager.ServerCertificateValidationCallback,
-                 new RemoteCertificateValidationCallback(ValidateRemoteCertificate))
-                as System.Net.Security.RemoteCertificateValidationCallback;
+            ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
             webResponse = null;
 
             //  send request
