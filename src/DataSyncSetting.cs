@@ -234,8 +234,8 @@ namespace Ixtelin.Storage
                 }
 
 
-                // Encoding 0 is read and written as text; any other value is written as raw bytes.
-                if (this.ServerItem.ServerSetting.Encoding == 0)
+                // Text encoding is read and written as text; any other value is written as raw bytes.
+                if (this.ServerItem.ServerSetting.Encoding == (int)SettingEncoding.Text)
                 {
                     String rawData;
 

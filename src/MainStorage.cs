@@ -664,7 +664,7 @@ namespace Ixtelin.Storage
                 {
                     switch (errorCode)
                     {
-                        case 3801:
+                        case (int)COPErrorCode.NetworkNotAvailable:
                             // failed to lookup AccountInfo
                             if (IxtelinLogins.IsValidLogin(request.Username, request.Password))
                             {

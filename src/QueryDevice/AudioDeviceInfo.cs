@@ -19,7 +19,7 @@ namespace Ixtelin.Storage.QueryDevice
         {
             bool result = false;
             uint index = 0;
-            string serial = "0";
+            string serial = USB.INVALID_SERIAL_NUMBER;
             byte[] data = new byte[32];
             uint dataSize = 32;
             try

@@ -130,7 +130,7 @@ namespace Ixtelin.Storage.QueryDevice
 
             // "0.0" is the failure value from the string overload; a real version always prints
             // with two decimals, e.g. "1.00", so it cannot equal "0.0".
-            return !version.Equals("0.0");
+            return !version.Equals(USB.INVALID_FIRMWARE_VERSION);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace Ixtelin.Storage.QueryDevice
             string strVid, string strPid, string strMINum, out byte major, out byte minor)
         {
             // Kept as "0.0" when the protocol layer reports -1, which callers treat as failure.
-            string firmwareVersion = "0.0";
+            string firmwareVersion = USB.INVALID_FIRMWARE_VERSION;
             DeviceProtocol deviceProtocol = new DeviceProtocol();
 
             double firmVersionVal = deviceProtocol.GetFirmwareVersion(strVid, strPid, strMINum, out major, out minor);
@@ -318,7 +318,7 @@ namespace Ixtelin.Storage.QueryDevice
 
             // "0" is the failure value of the private overload, so it is rejected along with null
             // or empty.
-            return (!string.IsNullOrEmpty(serialNumber) && serialNumber != "0");
+            return (!string.IsNullOrEmpty(serialNumber) && serialNumber != USB.INVALID_SERIAL_NUMBER);
         }
 
         /// <summary>
@@ -330,7 +330,7 @@ namespace Ixtelin.Storage.QueryDevice
         /// <returns>Serial number; return "0" if failed</returns>
         private static string GetSerialNumber(string strVid, string strPid, string strMINum)
         {
-            string serialNumber = "0";
+            string serialNumber = USB.INVALID_SERIAL_NUMBER;
 
             // Fixed 91-byte buffer; its length is passed so the protocol layer knows the limit.
             byte[] bSerialNum = new byte[91];
@@ -348,7 +348,7 @@ namespace Ixtelin.Storage.QueryDevice
             // value.
             if (string.IsNullOrEmpty(serialNumber))
             {
-                serialNumber = "0";
+                serialNumber = USB.INVALID_SERIAL_NUMBER;
             }
 
             return serialNumber;
@@ -364,7 +364,7 @@ namespace Ixtelin.Storage.QueryDevice
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_BIOS");
 
             bool retVal = false;
-            serialNumber = "0";
+            serialNumber = USB.INVALID_SERIAL_NUMBER;
             // With several BIOS entries the last one wins, and both the serial and the result come
             // from that last entry. The searcher, its results and each object hold WMI resources
             // and are disposed.

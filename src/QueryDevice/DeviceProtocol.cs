@@ -37,7 +37,7 @@ namespace Ixtelin.Storage.QueryDevice
         /// HidD_SetFeature as the report ID, byte 1 of the reply is read as the status, byte 0x59
         /// (89) holds the checksum, and command results are read from offset 9 onward.
         /// </summary>
-        private byte[] m_rbBuffer = new byte[91];
+        private byte[] m_rbBuffer = new byte[(int)USB.ProtocolSizes.BUFFER_TOTAL_SIZE];
 
         #region public instance methods
 
@@ -247,7 +247,7 @@ namespace Ixtelin.Storage.QueryDevice
                 {
                     // Byte 6 of the serial command is used as the reply length limit. No more than
                     // that many bytes are copied out of the reply.
-                    byte paramLength = CmdGetSerialNumber[6];
+                    byte paramLength = CmdGetSerialNumber[(int)USB.ProtocolCommandIndex.DATASIZE_BYTE];
                     for (UInt32 uIndex = 0; uIndex < nLength; uIndex++)
                     {
                         // Zero terminate Serial Number
@@ -321,7 +321,7 @@ namespace Ixtelin.Storage.QueryDevice
         {
             // Restores the length to 91 if a caller changed it. Array.Resize keeps existing
             // contents, so only the bytes covered by the command are overwritten.
-            Array.Resize(ref m_rbBuffer, 91);
+            Array.Resize(ref m_rbBuffer, (int)USB.ProtocolSizes.BUFFER_TOTAL_SIZE);
 
             // copy over command bytes
             Array.Copy(command, m_rbBuffer, command.Length);
@@ -388,7 +388,7 @@ namespace Ixtelin.Storage.QueryDevice
                 // 64-bit process.
                 ifaceDetailData.cbSize = IntPtr.Size == 4 ? 4 + Marshal.SystemDefaultCharSize : 8;
                 devInfoSize = 0;
-                bufferSize = 2048;
+                bufferSize = USB.BUFFER_SIZE;
 
                 // get path to device
                 if (USB.SetupDiGetDeviceInterfaceDetail(hIxtelinDevInfo, ref ifaceData, ref ifaceDetailData, bufferSize, ref devInfoSize, ref devInfoData))
@@ -534,7 +534,7 @@ namespace Ixtelin.Storage.QueryDevice
 
         private UInt32 MaxRetries()
         {
-            return 5;
+            return (UInt32)USB.ProtocolMisc.MAX_RETRIES;
         }
 
         /// <summary>
@@ -571,7 +571,7 @@ namespace Ixtelin.Storage.QueryDevice
         {
             if (null == pvBuffer || pvBuffer.Length <= 1)
                 return USB.eProtocolStatus.STATUS_FAIL;
-            byte uTransactionId = pvBuffer[1];
+            byte uTransactionId = pvBuffer[(int)USB.ProtocolCommandIndex.STATUS_BYTE];
             return (USB.eProtocolStatus)uTransactionId;
         }
 
@@ -583,15 +583,15 @@ namespace Ixtelin.Storage.QueryDevice
         /// </summary>
         private void ChecksumSet(byte[] pvBuffer, UInt32 uBufferSize)
         {
-            if ((null == pvBuffer) || (0 == pvBuffer.Length) || (uBufferSize <= 0x59))
+            if ((null == pvBuffer) || (0 == pvBuffer.Length) || (uBufferSize <= (UInt32)USB.ProtocolCommandIndex.CHECKSUM_STORE_BYTE))
                 return;
 
             byte uCrc = 0;
-            for (Int32 uIndex = 3; uIndex <= 0x58; uIndex++)
+            for (Int32 uIndex = (Int32)USB.ProtocolCommandIndex.CHECKSUM_BEGIN_BYTE; uIndex <= (Int32)USB.ProtocolCommandIndex.CHECKSUM_END_BYTE; uIndex++)
             {
                 uCrc = (byte)(pvBuffer[uIndex] ^ uCrc);
             }
-            pvBuffer[0x59] = uCrc;
+            pvBuffer[(Int32)USB.ProtocolCommandIndex.CHECKSUM_STORE_BYTE] = uCrc;
         }
 
         /// <summary>
@@ -694,14 +694,14 @@ namespace Ixtelin.Storage.QueryDevice
             List<USBController> ControllerList = new List<USBController>();
 
             // Uses a GUID for accessing Windows Device Manager's USB Host Controllers
-            Guid guidDeviceInterface = new Guid("3abf6f2d-71c4-462a-8a92-1e6861e6af27");
+            Guid guidDeviceInterface = new Guid(USB.GUID_DEVINTERFACE_HUBCONTROLLER);
 
             // Get Valid Device Instance Handle
             IntPtr hDevInfoSet = USB.SetupDiGetClassDevs(ref guidDeviceInterface, 0, IntPtr.Zero, USB.DIGCF_PRESENT | USB.DIGCF_DEVICEINTERFACE);
 
             if (hDevInfoSet.ToInt32() != USB.INVALID_HANDLE_VALUE)       // if device instance handle is valid
             {
-                IntPtr pDevDetailBuffer = Marshal.AllocHGlobal(2048);
+                IntPtr pDevDetailBuffer = Marshal.AllocHGlobal(USB.BUFFER_SIZE);
                 bool bSuccess;
                 Int32 nIndex = 0;
 
@@ -728,7 +728,7 @@ namespace Ixtelin.Storage.QueryDevice
                         DriverData.cbSize = IntPtr.Size == 4 ? 4 + Marshal.SystemDefaultCharSize : 8;
 
                         Int32 devInfoSize = 0;
-                        Int32 bufferSize = 2048;
+                        Int32 bufferSize = USB.BUFFER_SIZE;
 
                         if (USB.SetupDiGetDeviceInterfaceDetail(
 							hDevInfoSet, ref DID, ref DriverData, bufferSize, ref devInfoSize, ref DevInfoData))
@@ -760,7 +760,7 @@ namespace Ixtelin.Storage.QueryDevice
             string strRetVal = String.Empty;
 
             Int32 uBytes;
-            Int32 descriptorSize = 2048;
+            Int32 descriptorSize = USB.BUFFER_SIZE;
 
             USB.USB_DESCRIPTOR_REQUEST Request;
             Request = new USB.USB_DESCRIPTOR_REQUEST();
@@ -1062,7 +1062,7 @@ namespace Ixtelin.Storage.QueryDevice
                     if (IsHub == false && deviceInfo.DeviceDescriptor.bNumConfigurations > 0)
                     {
                         Int32 uBytes;
-                        Int32 descriptorSize = 2048;
+                        Int32 descriptorSize = USB.BUFFER_SIZE;
                         USB.USB_DESCRIPTOR_REQUEST Request;
                         Request = new USB.USB_DESCRIPTOR_REQUEST();
                         Request.ConnectionIndex = PortNumber;
