@@ -63,7 +63,7 @@ namespace Ixtelin.Storage
         }
         #endregion
 
-        #region Static Initializer
+        #region Device IDs
         private const uint IXTELIN_BOOTLOADER_PID = 0x110D;
         private const uint IXTELIN_VENDOR_ID = 0x1532;
         #endregion
@@ -74,7 +74,7 @@ namespace Ixtelin.Storage
         public event LogoutComplete LogoutComplete;
         #endregion
 
-        #region  IIxtelinHIDNotification Implementation
+        #region Update checks
         public bool CheckForUpdates(string productName)
         {
             bool status = false;
@@ -141,8 +141,6 @@ namespace Ixtelin.Storage
 
         #region IIxtelinStorage Implementation
 
-
-///////////////
         public System.Collections.Generic.List<IxtelinUpdate> GetUpdateList( IxtelinDevice device)
         {
             return GetHTTPUpdates(device);
@@ -2353,7 +2351,7 @@ namespace Ixtelin.Storage
         }
         #endregion
 
-        #region  Override Properties & Methods
+        #region Network status
         public bool NetworkIsUp
         {
             get

@@ -55,7 +55,7 @@ namespace Ixtelin.Storage.COPProtocol
         #endregion
 
         #region Methods
-        #region COP PUT SETTING, DELETE SETTING, LISST SETTING RESPECTIVELY
+        #region COP GET, PUT, DELETE AND LIST SETTING
         public COPRequest GetGetSettingRequest(IxtelinUser user, GetSettingRequest request)
         {
             // Every request in this class uses POST. The operation is named by the mapped address
