@@ -26,9 +26,9 @@ namespace Ixtelin.Storage
 
         #region Fields
         private object writeSettingLock = new object();
-        internal System.Collections.Generic.List<IntPtr> notifyList = new System.Collections.Generic.List<IntPtr>();
+        internal List<IntPtr> notifyList = new List<IntPtr>();
         private object deleteSettingLock = new object();
-        internal System.Collections.Generic.List<DataSyncer> SyncList = new List<DataSyncer>();
+        internal List<DataSyncer> SyncList = new List<DataSyncer>();
         internal DataSyncAction? DefaultSyncAction = null;
         private object readSettingLock = new object();
         internal MainStorage()
@@ -141,12 +141,12 @@ namespace Ixtelin.Storage
 
         #region IIxtelinStorage Implementation
 
-        public System.Collections.Generic.List<IxtelinUpdate> GetUpdateList( IxtelinDevice device)
+        public List<IxtelinUpdate> GetUpdateList( IxtelinDevice device)
         {
             return GetHTTPUpdates(device);
         }
 
-        public System.Collections.Generic.List<IxtelinUpdate> GetFTPUpdates( IxtelinDevice device)
+        public List<IxtelinUpdate> GetFTPUpdates( IxtelinDevice device)
         {
             // FTP
             string manifestName = string.Format("Device Manifest_{0}_{1}.xml", device.VID, device.PID);
@@ -155,9 +155,9 @@ namespace Ixtelin.Storage
             return list;
         }
 
-        public System.Collections.Generic.List<IxtelinUpdate> GetHTTPUpdates( IxtelinDevice device)
+        public List<IxtelinUpdate> GetHTTPUpdates( IxtelinDevice device)
         {
-            System.Collections.Generic.List<IxtelinUpdate> list = new List<IxtelinUpdate>();
+            List<IxtelinUpdate> list = new List<IxtelinUpdate>();
             // query for updates for device
             IxtelinPlatform platform = new IxtelinPlatform(Platforms.Windows7);
 
@@ -197,12 +197,12 @@ namespace Ixtelin.Storage
             return list;
         }
 
-        public System.Collections.Generic.List<IxtelinUpdate> GetUpdateList( string productName)
+        public List<IxtelinUpdate> GetUpdateList( string productName)
         {
             return GetHTTPUpdates(productName);
         }
 
-        public System.Collections.Generic.List<IxtelinUpdate> GetFTPUpdates( string productName)
+        public List<IxtelinUpdate> GetFTPUpdates( string productName)
         {
             List<IxtelinUpdate> list = new List<IxtelinUpdate>();
             string manifestName = string.Format("{0} Manifest.xml", productName);
@@ -216,7 +216,7 @@ namespace Ixtelin.Storage
 
         public List<IxtelinUpdate> GetHTTPUpdates( string productName)
         {
-            System.Collections.Generic.List<IxtelinUpdate> list = new List<IxtelinUpdate>();
+            List<IxtelinUpdate> list = new List<IxtelinUpdate>();
 
             // query for updates for product
             IxtelinPlatform platform = new IxtelinPlatform(Platforms.Windows7);
@@ -915,7 +915,7 @@ namespace Ixtelin.Storage
         #endregion
 
         #region Object Methods
-        public Ixtelin.Storage.IxtelinUser CurrentUser
+        public IxtelinUser CurrentUser
         {
             get
             {
