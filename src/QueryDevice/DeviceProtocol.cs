@@ -571,8 +571,8 @@ namespace Ixtelin.Storage.QueryDevice
         {
             if (null == pvBuffer || pvBuffer.Length <= 1)
                 return USB.eProtocolStatus.STATUS_FAIL;
-            byte uTransactionId = pvBuffer[(int)USB.ProtocolCommandIndex.STATUS_BYTE];
-            return (USB.eProtocolStatus)uTransactionId;
+            byte uStatus = pvBuffer[(int)USB.ProtocolCommandIndex.STATUS_BYTE];
+            return (USB.eProtocolStatus)uStatus;
         }
 
         /// <summary>
@@ -1100,7 +1100,7 @@ namespace Ixtelin.Storage.QueryDevice
                             // bLength.
                             pConfigPortion = new IntPtr(pConfigPortion.ToInt64() + Marshal.SizeOf(ConfigPortion));
 
-                            for (int x_interface = 0; x_interface < configDesc.bNumInterfaces; x_interface++)
+                            for (int interfaceIndex = 0; interfaceIndex < configDesc.bNumInterfaces; interfaceIndex++)
                             {
                                 USB.USB_INTERFACE_DESCRIPTOR InterfacePortion = new USB.USB_INTERFACE_DESCRIPTOR();
                                 InterfacePortion = (USB.USB_INTERFACE_DESCRIPTOR)Marshal.PtrToStructure(pConfigPortion, typeof(USB.USB_INTERFACE_DESCRIPTOR));
@@ -1135,7 +1135,7 @@ namespace Ixtelin.Storage.QueryDevice
                                 pConfigPortion = new IntPtr(pConfigPortion.ToInt64());
                                 // Reads exactly bNumEndpoints endpoint descriptors in a row for
                                 // this interface.
-                                for (int x_ep = 0; x_ep < interfaceDesc.bNumEndpoints; x_ep++)
+                                for (int endpointIndex = 0; endpointIndex < interfaceDesc.bNumEndpoints; endpointIndex++)
                                 {
                                     USB.USB_ENDPOINT_DESCRIPTOR EndpointPortion = new USB.USB_ENDPOINT_DESCRIPTOR();
                                     EndpointPortion = (USB.USB_ENDPOINT_DESCRIPTOR)Marshal.PtrToStructure(pConfigPortion, typeof(USB.USB_ENDPOINT_DESCRIPTOR));
