@@ -1752,7 +1752,7 @@ namespace Ixtelin.Storage
             HTTPDownloadAsync(ixtelinUpdate, localPath, out downloadedFile, null);    // execute synchronously
         }
 
-        private void FTPDownload_1(IxtelinUpdate ixtelinUpdate, string localPath, out string downloadedFile)
+        private void FTPDownloadBuffered(IxtelinUpdate ixtelinUpdate, string localPath, out string downloadedFile)
         {
             string filename = ixtelinUpdate.FileName;
             downloadedFile = string.Empty;
