@@ -150,38 +150,38 @@ namespace Ixtelin.Storage
 			OSVersion = osversion.Version.ToString();
 			// Any culture not listed below keeps "en". For example, LCID 1031 gives "de" for both
 			// fields.
-			Language = (OSLanguage = "en");
+			Language = OSLanguage = "en";
 			switch (cultureinfo.LCID)
 			{
 			case 1028:
-				Language = (OSLanguage = "zh-TW");
+				Language = OSLanguage = "zh-TW";
 				break;
 			case 1031:
-				Language = (OSLanguage = "de");
+				Language = OSLanguage = "de";
 				break;
 			case 1034:
-				OSLanguage = (Language = "es");
+				OSLanguage = Language = "es";
 				break;
 			case 1036:
-				Language = (OSLanguage = "fr");
+				Language = OSLanguage = "fr";
 				break;
 			case 1041:
-				Language = (OSLanguage = "ja");
+				Language = OSLanguage = "ja";
 				break;
 			case 1042:
-				Language = (OSLanguage = "kr");
+				Language = OSLanguage = "kr";
 				break;
 			case 1046:
-				OSLanguage = (Language = "pt-BR");
+				OSLanguage = Language = "pt-BR";
 				break;
 			case 1049:
-				OSLanguage = (Language = "ru");
+				OSLanguage = Language = "ru";
 				break;
 			case 2052:
-				OSLanguage = (Language = "zh-CN");
+				OSLanguage = Language = "zh-CN";
 				break;
 			default:
-				Language = (OSLanguage = "en");
+				Language = OSLanguage = "en";
 				break;
 			}
 			// Taken from the file version of the assembly holding this class, and only when the
