@@ -711,7 +711,7 @@ namespace Ixtelin.Storage
 
             
             COPRequest copRequest = COPManager.Instance.GetRegisterRequest(request);
-            XDocument copResponse = copRequest.Execute();
+            copRequest.Execute();
             if (copRequest.Success)
             {
                 response.ResponseCode = copRequest.StatusResponse.Status.Errno;
@@ -775,7 +775,7 @@ namespace Ixtelin.Storage
 
             
             COPRequest copRequest = COPManager.Instance.GetChangePasswordRequest(request);
-            XDocument copResponse = copRequest.Execute();
+            copRequest.Execute();
             if (copRequest.Success)
             {
                 response.ResponseCode = copRequest.StatusResponse.Status.Errno;
