@@ -420,11 +420,6 @@ namespace Ixtelin.Storage
                             }
                         }
 
-                        // The saved entry is replaced or skipped below, so a pending Install or
-                        // Update it held no longer counts.
-                        if (foundItem.UpdateAction == UpdaterWorkAction.Install || foundItem.UpdateAction == UpdaterWorkAction.Update)
-                            prev.UpdatesRequired--;
-
                         // 
                         // check to see if previous list has something newer
                         //
@@ -435,6 +430,9 @@ namespace Ixtelin.Storage
                             // The old entry is replaced rather than changed in place. Add counts
                             // the new Update item.
                             item.UpdateAction = UpdaterWorkAction.Update;
+                            // The replaced entry's pending Install or Update no longer counts.
+                            if (foundItem.UpdateAction == UpdaterWorkAction.Install || foundItem.UpdateAction == UpdaterWorkAction.Update)
+                                prev.UpdatesRequired--;
                             prev.WorkList.Remove(foundItem);
                             prev.Add(item);
                         }

@@ -76,11 +76,11 @@ namespace IxdaRa.Tests
             UpdaterWorkItem driver = UpdaterWorkList.Current.FindItem("Common Driver");
             Assert.Equal(UpdaterWorkAction.Update, driver.UpdateAction);
             Assert.Equal("1.2", driver.UpdateItem.Version);
-            // A pending entry that is replaced or skipped no longer counts.
+            // A pending entry that is replaced no longer counts; one offered again stays pending.
             manifest(Path.Combine("product", name), "driver.xml", Module("Common Driver", "1.3", "Driver", "driver.exe"));
             Assert.True(main.CheckForUpdates(name));
             Assert.Equal(1, UpdaterWorkList.Current.UpdatesRequired);
-            Assert.False(main.CheckForUpdates(name));
+            Assert.True(main.CheckForUpdates(name));
 
             Assert.False(main.CheckForUpdates("NoSuchProduct"));
             Assert.Empty(main.GetUpdateList("NoSuchProduct"));
